@@ -80,9 +80,7 @@ namespace AllCars4x4.Tests
         {
             using (Rig rig = new Rig())
             {
-                List<IVehicleInfo> vehicles = new List<IVehicleInfo>();
-                for (int handle = 1; handle <= 6; handle++)
-                    vehicles.Add(rig.Vehicle(handle, true, false, 4));
+                List<IVehicleInfo> vehicles = rig.Cars(6);
                 Assert.Equal(6, rig.Core.Apply(vehicles).NewlyPatched);
 
                 // 1 left alone; 2 changed from outside; 3 taken over by another replacement;
@@ -147,9 +145,7 @@ namespace AllCars4x4.Tests
         {
             using (Rig rig = new Rig())
             {
-                List<IVehicleInfo> vehicles = new List<IVehicleInfo>();
-                for (int handle = 1; handle <= 3; handle++)
-                    vehicles.Add(rig.Vehicle(handle, true, false, 4));
+                List<IVehicleInfo> vehicles = rig.Cars(3);
                 rig.Core.Apply(vehicles);
                 IntPtr restored = rig.Library.Replacements[1];
                 IntPtr changed = rig.Library.Replacements[2];

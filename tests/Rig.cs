@@ -103,6 +103,17 @@ namespace AllCars4x4.Tests
             return new ScriptVehicleInfo(handle, address, isCar, isQuadBike, wheelCount);
         }
 
+        /// <summary>
+        /// Four-wheeled cars with handles 1 to count.
+        /// </summary>
+        public List<IVehicleInfo> Cars(int count)
+        {
+            List<IVehicleInfo> cars = new List<IVehicleInfo>();
+            for (int handle = 1; handle <= count; handle++)
+                cars.Add(Vehicle(handle, true, false, 4));
+            return cars;
+        }
+
         public IntPtr Block(float front, float rear)
         {
             IntPtr block = Marshal.AllocHGlobal(0x50);
