@@ -184,10 +184,13 @@ namespace AllCars4x4
                         _patched.Remove(vehicle.Handle);
                         // After the stale record is dropped, the vehicle is counted and skipped if
                         // the library already reports data for this handle; otherwise it falls
-                        // through to a fresh patch.
+                        // through to a fresh patch. A lookup that set the core unavailable returns
+                        // at once, so no further vehicles are touched.
                         if (HasReplacement(vehicle.Handle, summary))
                         {
                             summary.SkippedReusedHandle++;
+                            if (summary.HandlingReplacementUnavailable)
+                                return summary;
                             continue;
                         }
                     }

@@ -138,6 +138,21 @@ namespace AllCars4x4.Tests
                 Assert.Equal(0, rig.Library.DisableCalls);
                 Assert.Equal(1.0f, Rig.Bias(rig.Library.Replacements[1], Rig.Front));
             }
+
+            // A lookup that throws for a reused handle stops the core before the next vehicle.
+            using (Rig rig = new Rig())
+            {
+                rig.Core.Apply(rig.Cars(1));
+                rig.Library.ThrowOnData.Add(1);
+                IVehicleInfo reused = rig.Vehicle(1, new IntPtr(0x91000), true, false, 4);
+                IVehicleInfo next = rig.Vehicle(2, true, false, 4);
+
+                ApplySummary summary = rig.Core.Apply(new List<IVehicleInfo> { reused, next });
+
+                Assert.True(summary.HandlingReplacementUnavailable);
+                Assert.Equal(0, summary.NewlyPatched);
+                Assert.Equal(1, rig.Library.EnableCalls);
+            }
         }
 
         [Fact]

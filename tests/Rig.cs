@@ -3,7 +3,7 @@
  * HandlingMemory and ScriptVehicleProbe over stand-in vehicles and blocks of unmanaged memory.
  * Each vehicle has an original handling block; Enable gives it a separate copy, as the library
  * does, unless the test asks for a zero pointer, the original itself, a refusal that still hands out
- * a pointer, or an exception.
+ * a pointer, or an exception; a lookup of handling data can throw too.
  */
 using System;
 using System.Collections.Generic;
@@ -21,6 +21,7 @@ namespace AllCars4x4.Tests
         public readonly HashSet<int> OriginalOnEnable = new HashSet<int>();
         public readonly HashSet<int> RefuseOnEnable = new HashSet<int>();
         public readonly HashSet<int> ThrowOnEnable = new HashSet<int>();
+        public readonly HashSet<int> ThrowOnData = new HashSet<int>();
         public int EnableCalls;
         public int DisableCalls;
         public Func<IntPtr, IntPtr> CopyBlock;
@@ -60,6 +61,9 @@ namespace AllCars4x4.Tests
             out IntPtr originalHandling,
             out IntPtr replacementHandling)
         {
+            if (ThrowOnData.Contains(vehicleHandle))
+                throw new InvalidOperationException("library failed");
+
             Originals.TryGetValue(vehicleHandle, out originalHandling);
             return Replacements.TryGetValue(vehicleHandle, out replacementHandling);
         }
