@@ -408,12 +408,12 @@ namespace AllCars4x4
                     return;
                 }
 
-                IntPtr ignoredReplacement;
+                IntPtr enabledReplacement;
                 bool enabled = _handlingReplacement.Enable(
                     vehicle.Handle,
-                    out ignoredReplacement);
+                    out enabledReplacement);
 
-                if (ignoredReplacement == IntPtr.Zero)
+                if (enabledReplacement == IntPtr.Zero)
                 {
                     // A null replacement pointer means no replacement was
                     // created for this vehicle.
