@@ -451,7 +451,6 @@ namespace AllCars4x4
                     // points at the same entity.
                     if (enabled)
                     {
-                        revalidatedAddress = IntPtr.Zero;
                         if (_vehicleProbe.TryGetCurrentAddress(
                             vehicle.Handle,
                             out revalidatedAddress) &&
