@@ -1,6 +1,6 @@
 /*
- * J5 to J9: AllCars4x4Core with the real HandlingMemory and ScriptVehicleProbe, behind the helper
- * library check, through the test double of the library in Rig.cs.
+ * AllCars4x4Core with the real HandlingMemory and ScriptVehicleProbe, behind the helper library
+ * check, through the test double of the library in Rig.cs.
  */
 using System;
 using System.Collections.Generic;

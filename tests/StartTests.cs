@@ -1,6 +1,6 @@
 /*
- * J1 and J3: the script started as the host starts it, in a folder with no helper library, and
- * J2: the helper library check of HandlingReplacementApi.CreateAvailable.
+ * The script started as the host starts it, in a folder with no helper library, and the helper
+ * library check of HandlingReplacementApi.CreateAvailable.
  */
 using System;
 using System.IO;
